@@ -1,7 +1,7 @@
 /*
  * Stand-in for the product's native feature library, built as AcuteFeature.dll (64-bit) and
- * AcuteFeature32.dll (32-bit), which is not in this repository. It creates the toolbox window of
- * the class that AcuteNestGui.dll registers as a child of the docker's window, and destroys it.
+ * AcuteFeature32.dll (32-bit), which is not in this repository. It creates the toolbox window, of
+ * the class that AcuteNestGui.dll registers, as a child of the docker's window, and destroys it.
  */
 #include <windows.h>
 
