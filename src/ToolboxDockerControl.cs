@@ -43,6 +43,11 @@ namespace Acute
         /// </summary>
         private IntPtr _child = IntPtr.Zero;
 
+        /// <summary>
+        /// True while _child is the fallback label, which no native export destroys.
+        /// </summary>
+        private bool _fallback;
+
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern IntPtr LoadLibrary(string path);
 
@@ -53,6 +58,9 @@ namespace Acute
         private static extern IntPtr CreateWindowEx(int exStyle, string className, string windowName,
                                                     int style, int x, int y, int width, int height,
                                                     IntPtr parent, IntPtr menu, IntPtr inst, IntPtr param);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyWindow(IntPtr hwnd);
 
         /// <summary>
         /// Module handle shared by every host instance. Once a load succeeds it is kept; a failed
@@ -109,6 +117,7 @@ namespace Acute
                                         WS_CHILD | WS_VISIBLE | SS_CENTER,
                                         0, 0, 200, 60,
                                         hwndParent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                _fallback = true;
             }
 
             // Starting the theme reader here, where this UserControl is being
@@ -146,6 +155,9 @@ namespace Acute
             catch
             {
             }
+            if (_fallback)
+                DestroyWindow(hwnd.Handle);
+            _fallback = false;
             _child = IntPtr.Zero;
         }
 
