@@ -166,11 +166,11 @@ namespace Acute
                 // class whose name contains one of these words qualifies, including derived or
                 // host-specific types.
                 string type = fe.GetType().Name;
-                bool isRibbon =
+                bool isToolbar =
                     type.IndexOf("ToolBar", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     type.IndexOf("CommandBar", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     type.IndexOf("Ribbon", StringComparison.OrdinalIgnoreCase) >= 0;
-                if (!isRibbon)
+                if (!isToolbar)
                     return;
 
                 Color? c = BackgroundOf(fe);
