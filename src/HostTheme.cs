@@ -39,7 +39,7 @@ namespace Acute
         private static IntPtr _gui = IntPtr.Zero;
 
         /// <summary>Directory of the opt-in tree dump.</summary>
-        private const string kRiDir = @"C:\Acute\CDR\ri";
+        private const string kDumpDir = @"C:\Acute\CDR\ri";
 
         /// <summary>
         /// The toolbar whose Background was last read, kept while it stays
@@ -373,7 +373,7 @@ namespace Acute
             {
             // The dump runs only when a marker file exists in the dump directory, and each run
             // appends to the same file.
-            if (!File.Exists(Path.Combine(kRiDir, "toolbox_theme.enable")))
+            if (!File.Exists(Path.Combine(kDumpDir, "toolbox_theme.enable")))
                 return;
 
             var b = new DumpBuf();
@@ -477,7 +477,7 @@ namespace Acute
                 });
             }
 
-            File.AppendAllText(Path.Combine(kRiDir, "toolbox_theme.dump"),
+            File.AppendAllText(Path.Combine(kDumpDir, "toolbox_theme.dump"),
                                b.sb.ToString());
             }
             catch
