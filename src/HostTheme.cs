@@ -32,7 +32,7 @@ namespace Acute
         /// sentinel 0xFFFFFFFF, so nothing is pushed until a colour is first found. Stop does not
         /// reset it, so after a restart only a changed colour is sent.
         /// </summary>
-        private static uint _pushed = unchecked((uint)-1);
+        private static uint _pushed = 0xFFFFFFFFu;
         /// <summary>
         /// Handle of the native GUI module, looked up on the first push and kept once non-zero.
         /// </summary>
