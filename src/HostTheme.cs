@@ -359,14 +359,6 @@ namespace Acute
 
         // ----------------------------------------------------------------- dump
 
-        private sealed class DumpBuf
-        {
-            /// <summary>
-            /// Holds the builder that the tree-walk callback appends to.
-            /// </summary>
-            public StringBuilder sb;
-        }
-
         public static void DumpIfAsked(Visual self)
         {
             try
@@ -376,15 +368,14 @@ namespace Acute
             if (!File.Exists(Path.Combine(kDumpDir, "toolbox_theme.enable")))
                 return;
 
-            var b = new DumpBuf();
-            b.sb = new StringBuilder();
-            b.sb.AppendLine("== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") +
-                            "  bitness=" + (IntPtr.Size * 8));
-            b.sb.AppendLine("Application.Current = " +
-                            (Application.Current == null ? "(null)" :
-                             Application.Current.GetType().FullName));
+            var sb = new StringBuilder();
+            sb.AppendLine("== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") +
+                        "  bitness=" + (IntPtr.Size * 8));
+            sb.AppendLine("Application.Current = " +
+                        (Application.Current == null ? "(null)" :
+                         Application.Current.GetType().FullName));
 
-            b.sb.AppendLine("-- ancestors of the docker content --");
+            sb.AppendLine("-- ancestors of the docker content --");
             DependencyObject node = self;
             for (int depth = 0; node != null && depth < 24; depth++,
                  node = VisualTreeHelper.GetParent(node))
@@ -393,7 +384,7 @@ namespace Acute
                 Color? bg = fe == null ? null : BackgroundOf(fe);
                 int nres = fe == null || fe.Resources == null
                     ? 0 : fe.Resources.Count;
-                b.sb.AppendLine(string.Format("  [{0}] {1}{2}{3}",
+                sb.AppendLine(string.Format("  [{0}] {1}{2}{3}",
                     depth,
                     node.GetType().FullName,
                     bg.HasValue ? "  bg=" + Hex(bg.Value) : "",
@@ -402,18 +393,18 @@ namespace Acute
                 // Only elements with their own resources get their colour entries listed, indented
                 // under that ancestor's line.
                 if (nres > 0)
-                    DumpDict(b.sb, fe.Resources, "      ");
+                    DumpDict(sb, fe.Resources, "      ");
             }
 
             if (Application.Current != null && Application.Current.Resources != null)
             {
-                b.sb.AppendLine("-- Application.Current.Resources --");
-                DumpDict(b.sb, Application.Current.Resources, "  ");
+                sb.AppendLine("-- Application.Current.Resources --");
+                DumpDict(sb, Application.Current.Resources, "  ");
             }
 
             List<PresentationSource> srcs = EnumSources(self);
-            b.sb.AppendLine("-- PresentationSource.CurrentSources: " +
-                            srcs.Count + " island(s) --");
+            sb.AppendLine("-- PresentationSource.CurrentSources: " +
+                        srcs.Count + " island(s) --");
 
             for (int i = 0; i < srcs.Count; i++)
             {
@@ -430,7 +421,7 @@ namespace Acute
                 {
                 }
 
-                b.sb.AppendLine(string.Format("  [island {0}] root={1}{2}{3}",
+                sb.AppendLine(string.Format("  [island {0}] root={1}{2}{3}",
                     i,
                     ps.RootVisual == null ? "(null)" : ps.RootVisual.GetType().FullName,
                     hwnd,
@@ -438,7 +429,7 @@ namespace Acute
                         (int)r.ActualWidth, (int)r.ActualHeight) : ""));
 
                 if (r != null && r.Resources != null && r.Resources.Count > 0)
-                    DumpDict(b.sb, r.Resources, "      ");
+                    DumpDict(sb, r.Resources, "      ");
 
                 int lines = 0;
                 Walk(ps.RootVisual, 0, 40, delegate(DependencyObject d, int depth)
@@ -470,7 +461,7 @@ namespace Acute
                     catch
                     {
                     }
-                    b.sb.AppendLine(string.Format("    {0}{1}  bg={2}{3}",
+                    sb.AppendLine(string.Format("    {0}{1}  bg={2}{3}",
                         new string(' ', Math.Min(depth, 16)),
                         fe.GetType().FullName, Hex(bg.Value), pos));
                     lines++;
@@ -478,7 +469,7 @@ namespace Acute
             }
 
             File.AppendAllText(Path.Combine(kDumpDir, "toolbox_theme.dump"),
-                               b.sb.ToString());
+                               sb.ToString());
             }
             catch
             {
