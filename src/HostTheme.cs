@@ -363,113 +363,113 @@ namespace Acute
         {
             try
             {
-            // The dump runs only when a marker file exists in the dump directory, and each run
-            // appends to the same file.
-            if (!File.Exists(Path.Combine(kDumpDir, "toolbox_theme.enable")))
-                return;
+                // The dump runs only when a marker file exists in the dump directory, and each run
+                // appends to the same file.
+                if (!File.Exists(Path.Combine(kDumpDir, "toolbox_theme.enable")))
+                    return;
 
-            var sb = new StringBuilder();
-            sb.AppendLine("== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") +
-                        "  bitness=" + (IntPtr.Size * 8));
-            sb.AppendLine("Application.Current = " +
-                        (Application.Current == null ? "(null)" :
-                         Application.Current.GetType().FullName));
+                var sb = new StringBuilder();
+                sb.AppendLine("== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") +
+                            "  bitness=" + (IntPtr.Size * 8));
+                sb.AppendLine("Application.Current = " +
+                            (Application.Current == null ? "(null)" :
+                             Application.Current.GetType().FullName));
 
-            sb.AppendLine("-- ancestors of the docker content --");
-            DependencyObject node = self;
-            for (int depth = 0; node != null && depth < 24; depth++,
-                 node = VisualTreeHelper.GetParent(node))
-            {
-                var fe = node as FrameworkElement;
-                Color? bg = fe == null ? null : BackgroundOf(fe);
-                int nres = fe == null || fe.Resources == null
-                    ? 0 : fe.Resources.Count;
-                sb.AppendLine(string.Format("  [{0}] {1}{2}{3}",
-                    depth,
-                    node.GetType().FullName,
-                    bg.HasValue ? "  bg=" + Hex(bg.Value) : "",
-                    nres > 0 ? "  res=" + nres : ""));
-
-                // Only elements with their own resources get their colour entries listed, indented
-                // under that ancestor's line.
-                if (nres > 0)
-                    DumpDict(sb, fe.Resources, "      ");
-            }
-
-            if (Application.Current != null && Application.Current.Resources != null)
-            {
-                sb.AppendLine("-- Application.Current.Resources --");
-                DumpDict(sb, Application.Current.Resources, "  ");
-            }
-
-            List<PresentationSource> srcs = EnumSources(self);
-            sb.AppendLine("-- PresentationSource.CurrentSources: " +
-                        srcs.Count + " island(s) --");
-
-            for (int i = 0; i < srcs.Count; i++)
-            {
-                PresentationSource ps = srcs[i];
-                FrameworkElement r = ps.RootVisual as FrameworkElement;
-                string hwnd = "";
-                try
+                sb.AppendLine("-- ancestors of the docker content --");
+                DependencyObject node = self;
+                for (int depth = 0; node != null && depth < 24; depth++,
+                     node = VisualTreeHelper.GetParent(node))
                 {
-                    var hs = ps as HwndSource;
-                    if (hs != null)
-                        hwnd = "  hwnd=" + hs.Handle.ToInt64().ToString("x");
-                }
-                catch
-                {
+                    var fe = node as FrameworkElement;
+                    Color? bg = fe == null ? null : BackgroundOf(fe);
+                    int nres = fe == null || fe.Resources == null
+                        ? 0 : fe.Resources.Count;
+                    sb.AppendLine(string.Format("  [{0}] {1}{2}{3}",
+                        depth,
+                        node.GetType().FullName,
+                        bg.HasValue ? "  bg=" + Hex(bg.Value) : "",
+                        nres > 0 ? "  res=" + nres : ""));
+
+                    // Only elements with their own resources get their colour entries listed, indented
+                    // under that ancestor's line.
+                    if (nres > 0)
+                        DumpDict(sb, fe.Resources, "      ");
                 }
 
-                sb.AppendLine(string.Format("  [island {0}] root={1}{2}{3}",
-                    i,
-                    ps.RootVisual == null ? "(null)" : ps.RootVisual.GetType().FullName,
-                    hwnd,
-                    r != null ? string.Format("  {0}x{1}",
-                        (int)r.ActualWidth, (int)r.ActualHeight) : ""));
-
-                if (r != null && r.Resources != null && r.Resources.Count > 0)
-                    DumpDict(sb, r.Resources, "      ");
-
-                int lines = 0;
-                Walk(ps.RootVisual, 0, 40, delegate(DependencyObject d, int depth)
+                if (Application.Current != null && Application.Current.Resources != null)
                 {
-                    // The cap counts written lines and is checked before writing, so each island
-                    // gets at most 401 element lines. The walk itself still visits every node down
-                    // to depth 40.
-                    if (lines > 400)
-                        return;
-                    var fe = d as FrameworkElement;
-                    // Elements narrower than 40 or shorter than 8 device-independent units, and
-                    // those without a solid opaque background, are left out of the dump.
-                    if (fe == null || fe.ActualWidth < 40 || fe.ActualHeight < 8)
-                        return;
-                    Color? bg = BackgroundOf(fe);
-                    if (!bg.HasValue)
-                        return;
+                    sb.AppendLine("-- Application.Current.Resources --");
+                    DumpDict(sb, Application.Current.Resources, "  ");
+                }
 
-                    string pos = "";
+                List<PresentationSource> srcs = EnumSources(self);
+                sb.AppendLine("-- PresentationSource.CurrentSources: " +
+                            srcs.Count + " island(s) --");
+
+                for (int i = 0; i < srcs.Count; i++)
+                {
+                    PresentationSource ps = srcs[i];
+                    FrameworkElement r = ps.RootVisual as FrameworkElement;
+                    string hwnd = "";
                     try
                     {
-                        // PointToScreen throws for an element not connected to a presentation
-                        // source; in that case the position is left out.
-                        Point sp = fe.PointToScreen(new Point(0, 0));
-                        pos = string.Format("  @{0},{1} {2}x{3}",
-                            (int)sp.X, (int)sp.Y,
-                            (int)fe.ActualWidth, (int)fe.ActualHeight);
+                        var hs = ps as HwndSource;
+                        if (hs != null)
+                            hwnd = "  hwnd=" + hs.Handle.ToInt64().ToString("x");
                     }
                     catch
                     {
                     }
-                    sb.AppendLine(string.Format("    {0}{1}  bg={2}{3}",
-                        new string(' ', Math.Min(depth, 16)),
-                        fe.GetType().FullName, Hex(bg.Value), pos));
-                    lines++;
-                });
-            }
 
-            File.AppendAllText(Path.Combine(kDumpDir, "toolbox_theme.dump"),
-                               sb.ToString());
+                    sb.AppendLine(string.Format("  [island {0}] root={1}{2}{3}",
+                        i,
+                        ps.RootVisual == null ? "(null)" : ps.RootVisual.GetType().FullName,
+                        hwnd,
+                        r != null ? string.Format("  {0}x{1}",
+                            (int)r.ActualWidth, (int)r.ActualHeight) : ""));
+
+                    if (r != null && r.Resources != null && r.Resources.Count > 0)
+                        DumpDict(sb, r.Resources, "      ");
+
+                    int lines = 0;
+                    Walk(ps.RootVisual, 0, 40, delegate(DependencyObject d, int depth)
+                    {
+                        // The cap counts written lines and is checked before writing, so each island
+                        // gets at most 401 element lines. The walk itself still visits every node down
+                        // to depth 40.
+                        if (lines > 400)
+                            return;
+                        var fe = d as FrameworkElement;
+                        // Elements narrower than 40 or shorter than 8 device-independent units, and
+                        // those without a solid opaque background, are left out of the dump.
+                        if (fe == null || fe.ActualWidth < 40 || fe.ActualHeight < 8)
+                            return;
+                        Color? bg = BackgroundOf(fe);
+                        if (!bg.HasValue)
+                            return;
+
+                        string pos = "";
+                        try
+                        {
+                            // PointToScreen throws for an element not connected to a presentation
+                            // source; in that case the position is left out.
+                            Point sp = fe.PointToScreen(new Point(0, 0));
+                            pos = string.Format("  @{0},{1} {2}x{3}",
+                                (int)sp.X, (int)sp.Y,
+                                (int)fe.ActualWidth, (int)fe.ActualHeight);
+                        }
+                        catch
+                        {
+                        }
+                        sb.AppendLine(string.Format("    {0}{1}  bg={2}{3}",
+                            new string(' ', Math.Min(depth, 16)),
+                            fe.GetType().FullName, Hex(bg.Value), pos));
+                        lines++;
+                    });
+                }
+
+                File.AppendAllText(Path.Combine(kDumpDir, "toolbox_theme.dump"),
+                                   sb.ToString());
             }
             catch
             {
