@@ -370,10 +370,10 @@ namespace Acute
 
                 var sb = new StringBuilder();
                 sb.AppendLine("== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") +
-                            "  bitness=" + (IntPtr.Size * 8));
+                              "  bitness=" + (IntPtr.Size * 8));
                 sb.AppendLine("Application.Current = " +
-                            (Application.Current == null ? "(null)" :
-                             Application.Current.GetType().FullName));
+                              (Application.Current == null ? "(null)" :
+                               Application.Current.GetType().FullName));
 
                 sb.AppendLine("-- ancestors of the docker content --");
                 DependencyObject node = self;
@@ -404,7 +404,7 @@ namespace Acute
 
                 List<PresentationSource> srcs = EnumSources(self);
                 sb.AppendLine("-- PresentationSource.CurrentSources: " +
-                            srcs.Count + " island(s) --");
+                              srcs.Count + " island(s) --");
 
                 for (int i = 0; i < srcs.Count; i++)
                 {
